@@ -63,7 +63,7 @@ namespace ToolsetManagement.Core
                     // Description counts as running; a same-named process with another description
                     // is ignored.
                     string Title = processArray[j].MainModule.FileVersionInfo.FileDescription;
-                    if(Title.Equals(Description))
+                    if(String.Equals(Title, Description))
                     {
                         // The inner exception carries the application's description and the outer
                         // one the message, so a caller can show which application to close.

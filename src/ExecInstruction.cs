@@ -129,12 +129,17 @@ namespace ToolsetManagement.Core
                     psi.UseShellExecute = false;
                     psi.CreateNoWindow = true;
                     psi.WindowStyle = ProcessWindowStyle.Hidden;
-                    // Output is redirected but never read, so a program that writes more than the
-                    // pipe buffer can block and WaitForExit never returns.
+                    // Output is redirected to hide it, and read and dropped once the program has
+                    // started, so a program that writes more than the pipe buffer cannot block.
                     psi.RedirectStandardError = true;
                     psi.RedirectStandardOutput = true;
                 }
                 Process proc = Process.Start(psi);
+                if (psi.RedirectStandardOutput)
+                {
+                    proc.BeginOutputReadLine();
+                    proc.BeginErrorReadLine();
+                }
                 // The instruction waits for the program to finish but ignores its exit code, so a
                 // failing program does not fail the step.
                 proc.WaitForExit();

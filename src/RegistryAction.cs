@@ -28,6 +28,10 @@ namespace ToolsetManagement.Core
             /// Remove the registry key if it exists.
             /// </summary>
             Remove,
+            /// <summary>
+            /// Check to see if the registry key exists; a missing key is an error.
+            /// </summary>
+            CheckIfExists,
         };
 
         /// <summary>

@@ -285,8 +285,7 @@ namespace ToolsetManagement.Core
             if (obj is Toolset)
             {
                 Toolset t = obj as Toolset;
-                // Equality ignores case, but GetHashCode below does not, so two toolsets that are
-                // equal but differ in case can hash differently.
+                // Equality ignores case, and so does GetHashCode below.
                 string tPath = t.DirectoryPath.ToLower();
                 string ourPath = this.DirectoryPath.ToLower();
                 return (tPath.Equals(ourPath));
@@ -296,7 +295,7 @@ namespace ToolsetManagement.Core
 
         public override int GetHashCode()
         {
-            return this.DirectoryPath.GetHashCode();
+            return this.DirectoryPath.ToLower().GetHashCode();
         }
 
         protected void OnMessageAvailable(string message)
