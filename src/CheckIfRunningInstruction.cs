@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.XPath;
 using System.Diagnostics;
+using System.ComponentModel;
 
 namespace ToolsetManagement.Core
 {
@@ -55,23 +56,30 @@ namespace ToolsetManagement.Core
             for(int j = 0; j < processArray.Length; j++)
             {
                 splitResult = executableName.Split(splitter, 2, StringSplitOptions.RemoveEmptyEntries);
-                // The match is exact and case sensitive, so "Tool.exe" never matches a process
-                // named "tool".
-                if(processArray[j].ProcessName.Equals(splitResult[0]))
+                try
                 {
-                    // Only a process whose name matches and whose file description equals
-                    // Description counts as running; a same-named process with another description
-                    // is ignored.
-                    string Title = processArray[j].MainModule.FileVersionInfo.FileDescription;
-                    if(String.Equals(Title, Description))
+                    // The match is exact and case sensitive, so "Tool.exe" never matches a process
+                    // named "tool".
+                    if(processArray[j].ProcessName.Equals(splitResult[0]))
                     {
-                        // The inner exception carries the application's description and the outer
-                        // one the message, so a caller can show which application to close.
-                        ToolsetInstructionException tie = new ToolsetInstructionException(Description);
-                        ToolsetInstructionException cie = new ToolsetInstructionException("The following application must be closed before continuing:", tie);
-                        throw cie;
+                        // Only a process whose name matches and whose file description equals
+                        // Description counts as running; a same-named process with another description
+                        // is ignored.
+                        string Title = processArray[j].MainModule.FileVersionInfo.FileDescription;
+                        if(String.Equals(Title, Description))
+                        {
+                            // The inner exception carries the application's description and the outer
+                            // one the message, so a caller can show which application to close.
+                            ToolsetInstructionException tie = new ToolsetInstructionException(Description);
+                            ToolsetInstructionException cie = new ToolsetInstructionException("The following application must be closed before continuing:", tie);
+                            throw cie;
+                        }
                     }
                 }
+                // A process that has exited or cannot be read (another user, another bitness) is
+                // skipped.
+                catch (Win32Exception) { }
+                catch (InvalidOperationException) { }
             }
         }
 

@@ -134,15 +134,17 @@ namespace ToolsetManagement.Core
                     psi.RedirectStandardError = true;
                     psi.RedirectStandardOutput = true;
                 }
-                Process proc = Process.Start(psi);
-                if (psi.RedirectStandardOutput)
+                using (Process proc = Process.Start(psi))
                 {
-                    proc.BeginOutputReadLine();
-                    proc.BeginErrorReadLine();
+                    if (psi.RedirectStandardOutput)
+                    {
+                        proc.BeginOutputReadLine();
+                        proc.BeginErrorReadLine();
+                    }
+                    // The instruction waits for the program to finish but ignores its exit code, so a
+                    // failing program does not fail the step.
+                    proc.WaitForExit();
                 }
-                // The instruction waits for the program to finish but ignores its exit code, so a
-                // failing program does not fail the step.
-                proc.WaitForExit();
             }
             catch (Exception ex)
             {

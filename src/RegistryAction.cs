@@ -186,10 +186,11 @@ namespace ToolsetManagement.Core
             if ((format != null) && (format.ToString().ToUpper().Equals("URI")))
             {
                 Uri uriValue = new Uri(expvalue);
-                Uri uriKey = new Uri(val.ToString());
+                Uri uriKey;
                 
-                // check if it is not equal using Uri object equality check
-                if (!uriValue.Equals(uriKey))
+                // check if it is not equal using Uri object equality check; a value that is no URI,
+                // such as a missing one, does not match either
+                if (!Uri.TryCreate(val.ToString(), UriKind.Absolute, out uriKey) || !uriValue.Equals(uriKey))
                 {
                     string message = String.Format("Registry URI value does not match. Expected \"{0}\" but found \"{1}\"", expvalue, val.ToString());
                     throw new ToolsetInstructionException(message) { Parameters = { { "Name", Name }, { "Value", Value.ToString() }, { "Type", ValueType.ToString() }, { "Key", key.Name }, { "ExpandedName", expname }, { "ExpandedValue", expvalue } } };
@@ -237,7 +238,8 @@ namespace ToolsetManagement.Core
             // its names are being listed.
             List<String> valuesToRemove = new List<string>();
             // Check Values Section of the Key
-            string regex = "^"+expname.Replace("*", ".*")+"$";
+            // Only "*" is a wildcard; every other character of the name matches itself.
+            string regex = "^"+Regex.Escape(expname).Replace("\\*", ".*")+"$";
             Regex r = new Regex(regex);
             try {
                 foreach (string name2 in key.GetValueNames())

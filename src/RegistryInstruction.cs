@@ -185,9 +185,12 @@ namespace ToolsetManagement.Core
                 return;
             }
 
-            foreach (RegistryAction action in _actions)
+            using (rk)
             {
-                action.Execute(rk, keywords);
+                foreach (RegistryAction action in _actions)
+                {
+                    action.Execute(rk, keywords);
+                }
             }
         }
     }

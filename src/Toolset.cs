@@ -241,8 +241,10 @@ namespace ToolsetManagement.Core
                 OnMessageAvailable("Removing shortcuts.");
                 ProcessStartInfo psi = new ProcessStartInfo(uninstaller);
                 psi.Arguments = "/S";
-                Process process = Process.Start(psi);
-                process.WaitForExit();
+                using (Process process = Process.Start(psi))
+                {
+                    process.WaitForExit();
+                }
             }
             try
             {
@@ -265,9 +267,9 @@ namespace ToolsetManagement.Core
                 {
                     DirectoryInfo curToolsetDir = new DirectoryInfo(toolsetEnvVar);
                     DirectoryInfo thisToolsetDir = new DirectoryInfo(this.DirectoryPath);
-                    // FullName normalises relative paths and "." segments, but the comparison
-                    // stays case-sensitive, unlike Equals.
-                    if (curToolsetDir.FullName != thisToolsetDir.FullName)
+                    // FullName normalises relative paths and "." segments, and the comparison
+                    // ignores case, like Equals.
+                    if (curToolsetDir.FullName.ToLower() != thisToolsetDir.FullName.ToLower())
                     {
                         return false;
                     }

@@ -20,7 +20,8 @@ namespace ToolsetManagement.Core.Tests
         public void RegistrySetsChecksAndRemoves()
         {
             Component(Reg("<Set Name=\"Url\" Type=\"REG_SZ\" Value=\"http://host/Path\"/><Set Name=\"tmp1\" Type=\"Key\" Value=\"1\"/>"
-                + "<Set Name=\"tmp2\" Type=\"REG_SZ\" Value=\"2\"/><Set Name=\"keep\" Type=\"REG_SZ\" Value=\"3\"/>")).Install();
+                + "<Set Name=\"tmp2\" Type=\"REG_SZ\" Value=\"2\"/><Set Name=\"keep\" Type=\"REG_SZ\" Value=\"3\"/><Set Name=\"x.y\" Type=\"REG_SZ\" Value=\"4\"/>"
+                + "<Set Name=\"xzy\" Type=\"REG_SZ\" Value=\"5\"/><Set Name=\"C++\" Type=\"REG_SZ\" Value=\"6\"/>")).Install();
             Registry.CurrentUser.CreateSubKey(Key + "\\tmpsub").Close();
             Registry.CurrentUser.CreateSubKey(Key + "\\keepsub").Close();
             Assert.Equal("http://host/Path", RegValue("Url"));
@@ -31,10 +32,10 @@ namespace ToolsetManagement.Core.Tests
             Assert.Throws<ToolsetInstructionException>(() => Component(Reg("<Check Name=\"Url\" Type=\"REG_SZ\" Value=\"http://HOST/Path\"/>")).Install());
             Assert.Throws<ToolsetInstructionException>(() => Component(Reg("<Check Name=\"Url\" Type=\"REG_SZ\" Value=\"http://host/other\"/>")).Install());
 
-            Component(Reg("<Remove Name=\"tmp*\"/>")).Install();
+            Component(Reg("<Remove Name=\"tmp*\"/><Remove Name=\"x.y\"/><Remove Name=\"C++\"/>")).Install();
             using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(Key))
             {
-                Assert.Equal(new[] { "keep", "Url" }, rk.GetValueNames().OrderBy(n => n));
+                Assert.Equal(new[] { "keep", "Url", "xzy" }, rk.GetValueNames().OrderBy(n => n));
                 Assert.Equal(new[] { "keepsub" }, rk.GetSubKeyNames());
             }
         }
@@ -143,6 +144,20 @@ namespace ToolsetManagement.Core.Tests
             finally
             {
                 sleep.Kill();
+            }
+
+            Process churn = Process.Start("sh", "-c \"while :; do /bin/true; done\"");
+            try
+            {
+                ToolsetComponent other = Component("<CheckExeRunning Name=\"true.exe\" Description=\"Other\"/>");
+                for (int i = 0; i < 20; i++)
+                {
+                    other.Install();
+                }
+            }
+            finally
+            {
+                churn.Kill();
             }
         }
     }

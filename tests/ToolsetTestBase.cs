@@ -7,10 +7,6 @@ using Microsoft.Win32;
 using ToolsetManagement.Core;
 using Xunit;
 
-// Under Mono a process name is read only when asked for, so CheckExeRunning fails when a process
-// exits during its scan; the tests run one at a time so that their own short-lived processes do not.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace ToolsetManagement.Core.Tests
 {
     /// <summary>
