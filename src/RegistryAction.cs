@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace ToolsetManagement.Core
 {
     /// <summary>
-    /// Defines an action that may occur on the registry of a target system. A collection of RegistryActions is then created with a RegistryInstrucition.
+    /// Defines an action that may occur on the registry of a target system. A collection of RegistryActions is then created with a RegistryInstruction.
     /// </summary>
     public class RegistryAction
     {
@@ -175,11 +175,11 @@ namespace ToolsetManagement.Core
             // A missing registry value reads as an empty string, so it fails any check against a
             // non-empty Value.
             object val = key.GetValue(expname, String.Empty);
-            bool ciString = false;
+            bool ignoreCase = false;
 
             if (!String.IsNullOrEmpty(caseInsensitive.ToString()))
             {
-                ciString = bool.Parse(caseInsensitive.ToString());
+                ignoreCase = bool.Parse(caseInsensitive.ToString());
             }
 
             // compared certain Format string setting(s) to proceed with special case comparison
@@ -196,7 +196,7 @@ namespace ToolsetManagement.Core
                     throw new ToolsetInstructionException(message) { Parameters = { { "Name", Name }, { "Value", Value.ToString() }, { "Type", ValueType.ToString() }, { "Key", key.Name }, { "ExpandedName", expname }, { "ExpandedValue", expvalue } } };
                 }
             }
-            else if (String.Compare(expvalue, val.ToString(), ciString) != 0)
+            else if (String.Compare(expvalue, val.ToString(), ignoreCase) != 0)
             {
                 string message = String.Format("Registry value does not match. Expected \"{0}\" but found \"{1}\"", expvalue, val.ToString());
                 throw new ToolsetInstructionException(message) { Parameters = { { "Name", Name }, { "Value", Value.ToString() }, { "Type", ValueType.ToString() }, { "Key", key.Name }, { "ExpandedName", expname }, { "ExpandedValue", expvalue } } };
@@ -242,12 +242,12 @@ namespace ToolsetManagement.Core
             string regex = "^"+Regex.Escape(expname).Replace("\\*", ".*")+"$";
             Regex r = new Regex(regex);
             try {
-                foreach (string name2 in key.GetValueNames())
+                foreach (string valueName in key.GetValueNames())
                 {
-                    Match m = r.Match(name2);
+                    Match m = r.Match(valueName);
                     if ((m != null) && (m.Success))
                     {
-                        valuesToRemove.Add(name2);
+                        valuesToRemove.Add(valueName);
                     }
                 }
             }
@@ -255,11 +255,11 @@ namespace ToolsetManagement.Core
                 string message = String.Format("Unable to access registry key \"{0}\" value \"{1}\".", key.Name, expname);
                 throw new ToolsetInstructionException(message, ex) { Parameters = { { "Name", Name }, { "Key", key.Name }, { "ExpandedName", expname } } };
             }
-            foreach (string name2 in valuesToRemove)
+            foreach (string valueName in valuesToRemove)
             {
                 Object val = null;
                 try {
-                    val = key.GetValue(name2);
+                    val = key.GetValue(valueName);
                 }
                 catch (Exception ex)
                 {
@@ -270,11 +270,11 @@ namespace ToolsetManagement.Core
                 if (val != null)
                 {
                     try {
-                        key.DeleteValue(name2);
+                        key.DeleteValue(valueName);
                     }
                     catch (Exception ex) {
-                        string message = String.Format("Unable to delete registry key \"{0}\" value \"{1}\".", key.Name, name2);
-                        throw new ToolsetInstructionException(message, ex) { Parameters = { { "Name", Name }, { "Key", key.Name }, { "ExpandedName", name2 } } };
+                        string message = String.Format("Unable to delete registry key \"{0}\" value \"{1}\".", key.Name, valueName);
+                        throw new ToolsetInstructionException(message, ex) { Parameters = { { "Name", Name }, { "Key", key.Name }, { "ExpandedName", valueName } } };
                     }
                 }
             }

@@ -37,14 +37,14 @@ namespace ToolsetManagement.Core
         {
             // The foreach casts every entry to CheckIfRunningInstruction, so any other kind of
             // instruction in this list throws InvalidCastException.
-            foreach (CheckIfRunningInstruction uaInstruction in _checkIfRunningInstructions)
+            foreach (CheckIfRunningInstruction instruction in _checkIfRunningInstructions)
             {
-                if (uaInstruction.Name.Equals("CheckExeRunning"))
+                if (instruction.Name.Equals("CheckExeRunning"))
                 {
-                    description = uaInstruction.Description;
-                    pluginRoot = uaInstruction.pluginRoot;
-                    pluginKey = uaInstruction.pluginKey;
-                    return uaInstruction.executableName;
+                    description = instruction.Description;
+                    pluginRoot = instruction.pluginRoot;
+                    pluginKey = instruction.pluginKey;
+                    return instruction.executableName;
                 }
             }
             return null;
