@@ -39,7 +39,7 @@ namespace ToolsetManagement.Core
             // instruction in this list throws InvalidCastException.
             foreach (CheckIfRunningInstruction instruction in _checkIfRunningInstructions)
             {
-                if (instruction.Name.Equals("CheckExeRunning"))
+                if (instruction.Name.Equals(CheckIfRunningInstruction.XmlTag))
                 {
                     description = instruction.Description;
                     pluginRoot = instruction.pluginRoot;
@@ -97,25 +97,25 @@ namespace ToolsetManagement.Core
             {
                 switch (nvg.LocalName)
                 {
-                    case "CheckExeRunning":
+                    case CheckIfRunningInstruction.XmlTag:
                         instructions.Add(CheckIfRunningInstruction.FromXml(nvg));
                         break;
-                    case "CheckOperatingSystem":
+                    case CheckOperatingSystemInstruction.XmlTag:
                         instructions.Add(CheckOperatingSystemInstruction.FromXml(nvg));
                         break;
-                    case "Environment":
+                    case EnvironmentInstruction.XmlTag:
                         instructions.Add(EnvironmentInstruction.FromXml(nvg));
                         break;
-                    case "Exec":
+                    case ExecInstruction.XmlTag:
                         instructions.Add(ExecInstruction.FromXml(nvg));
                         break;
-                    case "Registry":
+                    case RegistryInstruction.XmlTag:
                         instructions.Add(RegistryInstruction.FromXml(nvg));
                         break;
-                    case "Condition":
+                    case ConditionalInstructions.XmlTag:
                         instructions.Add(ConditionalInstructions.FromXml(nvg));
                         break;
-                    case "Fail":
+                    case FailInstruction.XmlTag:
                         instructions.Add(FailInstruction.FromXml(nvg));
                         break;
                 }
