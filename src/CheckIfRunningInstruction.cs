@@ -71,8 +71,7 @@ namespace ToolsetManagement.Core
                             // The inner exception carries the application's description and the outer
                             // one the message, so a caller can show which application to close.
                             ToolsetInstructionException tie = new ToolsetInstructionException(Description);
-                            ToolsetInstructionException cie = new ToolsetInstructionException("The following application must be closed before continuing:", tie);
-                            throw cie;
+                            throw new ToolsetInstructionException("The following application must be closed before continuing:", tie);
                         }
                     }
                 }

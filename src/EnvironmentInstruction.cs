@@ -64,11 +64,9 @@ namespace ToolsetManagement.Core
                 {
                     throw new ApplicationException(String.Format("Environment instruction must have an action.\n{0}", nav.OuterXml));
                 }
-                EnvironmentAction act;
                 try
                 {
-                    act = (EnvironmentAction)Enum.Parse(typeof(EnvironmentAction), action, true);
-                    env.Action = act;
+                    env.Action = (EnvironmentAction)Enum.Parse(typeof(EnvironmentAction), action, true);
                 }
                 catch (Exception ex)
                 {

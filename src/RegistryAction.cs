@@ -69,14 +69,12 @@ namespace ToolsetManagement.Core
         public static RegistryAction FromXml(XPathNavigator nav)
         {
             RegistryAction action = null;
-            Operation op;
             try
             {
                 // The element name selects the operation and is matched case sensitively, so only
                 // "Check", "Set" or "Remove" are accepted.
-                op = (Operation)Enum.Parse(typeof(Operation), nav.LocalName);
                 action = new RegistryAction();
-                action.ActionToPerform = op;
+                action.ActionToPerform = (Operation)Enum.Parse(typeof(Operation), nav.LocalName);
             }
             catch(Exception ex)
             {

@@ -208,7 +208,6 @@ namespace ToolsetManagement.Core
         /// </summary>
         public void Disable()
         {
-            Dictionary<string, string> keywords = MakeKeywords();
             foreach (ToolsetComponent component in _optionalComponents)
             {
                 if (component.IsInstalled == true && component.CanUninstall)
